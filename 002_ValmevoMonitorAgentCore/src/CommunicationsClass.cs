@@ -256,7 +256,9 @@ namespace Valmevo.MonitorAgent.Core
             {
                 if (!File.Exists(QueueFilePath)) return new List<QueueEntry>();
                 var json = File.ReadAllText(QueueFilePath);
-                var entries = JsonConvert.DeserializeObject<List<QueueEntry>>(json);
+                List<QueueEntry> entries = null;
+                try { entries = JsonConvert.DeserializeObject<List<QueueEntry>>(json); }
+                catch (JsonException) { } // a legacy List<string> queue is migrated below
                 if (entries != null && entries.Count > 0 && entries[0].Payload != null)
                 {
                     // Purge stale entries older than the max age

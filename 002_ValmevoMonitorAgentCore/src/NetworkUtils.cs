@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -18,6 +19,9 @@ namespace Valmevo.MonitorAgent.Core
 {
     public static class NetworkUtils
     {
+        // Read once from the running program's appSettings, 8.8.8.8 when the key is absent
+        private static readonly string InternetCheckHost = ConfigurationManager.AppSettings["InternetCheckHost"] ?? "8.8.8.8";
+
         public struct MacIpPair
         {
             public string MacAddress;
@@ -100,9 +104,9 @@ namespace Valmevo.MonitorAgent.Core
 
         public static bool HasInternetAccess()
         {
-            // Reachability is a single ICMP ping with a 3 s timeout. Where ICMP is blocked, this
-            // reports false even if there is access.
-            try { using (Ping ping = new Ping()) return ping.Send("8.8.8.8", 3000).Status == IPStatus.Success; }
+            // Reachability is a single ICMP ping with a 3 s timeout to InternetCheckHost. Where ICMP
+            // is blocked, this reports false even if there is access.
+            try { using (Ping ping = new Ping()) return ping.Send(InternetCheckHost, 3000).Status == IPStatus.Success; }
             catch { return false; }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Management;
 using System.Net;
@@ -13,6 +14,8 @@ namespace LanreTra
 {
     internal static class NetworkUtils
     {
+        private static readonly string InternetCheckHost = ConfigurationManager.AppSettings["InternetCheckHost"] ?? "8.8.8.8";
+
         public struct MacIpPair
         {
             public string MacAddress;
@@ -198,14 +201,14 @@ namespace LanreTra
 
             return null;
         }
-        //----------------------------Ping a public internet address
+        //----------------------------Ping the InternetCheckHost setting (a public internet address by default)
         public static bool HasInternetAccess()
         {
             try
             {
                 using (Ping ping = new Ping())
                 {
-                    PingReply reply = ping.Send("8.8.8.8", 3000);
+                    PingReply reply = ping.Send(InternetCheckHost, 3000);
                     if (reply.Status == IPStatus.Success)
 
                         return true;
