@@ -11,7 +11,8 @@
 # a listed OUI); the monitoring server stand-in on 198.51.100.2:8080 (API key $TESTLAN_API_KEY,
 # default test-key; posts in $TESTLAN_DIR/posts.jsonl) and the vendor lookup stand-in on
 # 198.51.100.4:443, named api.macvendors.com in the agent's hosts file, with a certificate from
-# a test CA that `cert-sync --user` makes Mono trust (its key is deleted once it has signed).
+# a test CA that `cert-sync --user` makes Mono trust (its key is deleted once it has signed;
+# `down` takes it out of Mono's user stores again).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 dir=${TESTLAN_DIR:-/tmp/valmevo-testlan}
@@ -61,6 +62,13 @@ run() {
 
 down() {
     for pid in "$dir"/*.pid; do [ -e "$pid" ] && kill "$(cat "$pid")" 2>/dev/null || true; done
+    if [ -e "$dir/ca.pem" ]; then # take the test CA out of Mono's user stores again
+        rm -f "$HOME/.config/.mono/new-certs/Trust/$(openssl x509 -hash -noout -in "$dir/ca.pem").0"
+        openssl x509 -outform der -in "$dir/ca.pem" -out "$dir/ca.der"
+        for cer in "$HOME"/.config/.mono/certs/Trust/*.cer; do
+            [ -e "$cer" ] && cmp -s "$cer" "$dir/ca.der" && rm -f "$cer"
+        done
+    fi
     ip netns del "$agent" 2>/dev/null || true
     ip netns del "$devices" 2>/dev/null || true
     rm -rf "/etc/netns/$agent" "$dir"

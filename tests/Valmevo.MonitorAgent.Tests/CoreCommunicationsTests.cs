@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Valmevo.MonitorAgent.Core;
 using Xunit;
@@ -10,17 +11,17 @@ namespace Valmevo.MonitorAgent.Tests
     public class CoreCommunicationsTests : AgentFilesTest
     {
         [Fact]
-        public void ServerErrorQueuesThePayloadAndTheNextGoodSendFlushesIt()
+        public async Task ServerErrorQueuesThePayloadAndTheNextGoodSendFlushesIt()
         {
             using (var server = new LoopbackServer { PostStatus = 500 })
             {
-                Assert.False(CommunicationsClass.SendJsonDataAsync(server.Url, new { n = 1 }, "key").Result);
+                Assert.False(await CommunicationsClass.SendJsonDataAsync(server.Url, new { n = 1 }, "key"));
                 Assert.Equal(500, CommunicationsClass.LastStatusCode);
                 Assert.Equal(3, server.Posts.Count);
                 Assert.Contains("{\\\"n\\\":1}", File.ReadAllText(Constants.QueueFilePath));
 
                 server.PostStatus = 200;
-                Assert.True(CommunicationsClass.SendJsonDataAsync(server.Url, new { n = 2 }, "key").Result);
+                Assert.True(await CommunicationsClass.SendJsonDataAsync(server.Url, new { n = 2 }, "key"));
 
                 Assert.Equal(new[] { "{\"n\":2}", "{\"n\":1}" }, server.Posts.Skip(3).Select(p => p.Body));
                 Assert.All(server.Posts, p => Assert.Equal("/api/RemoteSiteStatus", p.Path));
@@ -29,11 +30,11 @@ namespace Valmevo.MonitorAgent.Tests
         }
 
         [Fact]
-        public void UnauthorizedIsNotRetried()
+        public async Task UnauthorizedIsNotRetried()
         {
             using (var server = new LoopbackServer { PostStatus = 401 })
             {
-                Assert.False(CommunicationsClass.SendJsonDataAsync(server.Url, new { n = 1 }, "wrong").Result);
+                Assert.False(await CommunicationsClass.SendJsonDataAsync(server.Url, new { n = 1 }, "wrong"));
 
                 Assert.Equal("wrong", Assert.Single(server.Posts).ApiKey);
                 Assert.Equal(401, CommunicationsClass.LastStatusCode);
@@ -42,7 +43,7 @@ namespace Valmevo.MonitorAgent.Tests
         }
 
         [Fact]
-        public void QueuedEntriesOlderThanADayAreDroppedAndALegacyQueueIsMigrated()
+        public async Task QueuedEntriesOlderThanADayAreDroppedAndALegacyQueueIsMigrated()
         {
             Directory.CreateDirectory(Constants.ConfigDirectory);
             var queue = new[]
@@ -53,10 +54,10 @@ namespace Valmevo.MonitorAgent.Tests
             using (var server = new LoopbackServer())
             {
                 File.WriteAllText(Constants.QueueFilePath, JsonConvert.SerializeObject(queue));
-                Assert.True(CommunicationsClass.SendJsonDataAsync(server.Url, new { n = 1 }, "key").Result);
+                Assert.True(await CommunicationsClass.SendJsonDataAsync(server.Url, new { n = 1 }, "key"));
 
                 File.WriteAllText(Constants.QueueFilePath, "[\"{\\\"legacy\\\":1}\"]");
-                Assert.True(CommunicationsClass.SendJsonDataAsync(server.Url, new { n = 2 }, "key").Result);
+                Assert.True(await CommunicationsClass.SendJsonDataAsync(server.Url, new { n = 2 }, "key"));
 
                 Assert.Equal(new[] { "{\"n\":1}", "{\"fresh\":1}", "{\"n\":2}", "{\"legacy\":1}" }, server.Posts.Select(p => p.Body));
                 Assert.Equal("[]", File.ReadAllText(Constants.QueueFilePath));

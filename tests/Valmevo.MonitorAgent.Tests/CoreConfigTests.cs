@@ -75,8 +75,9 @@ namespace Valmevo.MonitorAgent.Tests
 
                 Assert.Same(changed.Task, await Task.WhenAny(changed.Task, Task.Delay(20000)));
             }
-            Assert.Equal("after", changed.Task.Result.SiteInfo);
-            Assert.Equal("127.0.0.1", Assert.Single(changed.Task.Result.Devices).IpAddress);
+            AgentConfig reloaded = await changed.Task;
+            Assert.Equal("after", reloaded.SiteInfo);
+            Assert.Equal("127.0.0.1", Assert.Single(reloaded.Devices).IpAddress);
         }
 
         [Fact]

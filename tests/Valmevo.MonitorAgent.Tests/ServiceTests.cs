@@ -11,7 +11,7 @@ namespace Valmevo.MonitorAgent.Tests
         private class HostedService : MonitorAgentService
         {
             public void Start() => OnStart(new string[0]);
-            public void Stop() => OnStop();
+            public void StopService() => OnStop();
         }
 
         [Fact]
@@ -29,7 +29,7 @@ namespace Valmevo.MonitorAgent.Tests
 
                 service.Start();
                 Assert.True(WaitUntil(() => MonitoringStatus.Load() != null), "no status file");
-                service.Stop();
+                service.StopService();
 
                 Assert.Equal("Online", MonitoringStatus.Load().ConnectionState);
                 Assert.Equal("service-key", Assert.Single(server.Posts).ApiKey);
