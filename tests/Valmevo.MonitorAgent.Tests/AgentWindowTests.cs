@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -102,32 +103,83 @@ namespace Valmevo.MonitorAgent.Tests
             }
         }
 
+        // Answers every update dialog with Decline once the given time has passed, counting the
+        // most dialogs open at once
+        private sealed class DialogDecliner : IDisposable
+        {
+            private readonly Timer _timer = new Timer { Interval = 100 };
+            public int MostOpen { get; private set; }
+
+            public DialogDecliner(double afterSeconds, Action beforeDecline = null)
+            {
+                DateTime declineAt = DateTime.UtcNow.AddSeconds(afterSeconds);
+                _timer.Tick += (s, e) =>
+                {
+                    var dialogs = Application.OpenForms.OfType<UpdateConfirmationForm>().ToList();
+                    MostOpen = Math.Max(MostOpen, dialogs.Count);
+                    if (dialogs.Count == 0 || DateTime.UtcNow < declineAt) return;
+                    beforeDecline?.Invoke();
+                    dialogs.Last().Controls.OfType<Button>().Single(b => b.Text == "Decline").PerformClick();
+                };
+                _timer.Start();
+            }
+
+            public void Dispose() => _timer.Dispose();
+        }
+
+        private static void WaitForFirstCheck(AutoUpdater updater, bool checkNow)
+        {
+            RunOnUiThread(() =>
+            {
+                var completed = new TaskCompletionSource<bool>();
+                updater.UpdateCheckCompleted += (s, e) => completed.TrySetResult(true);
+                if (checkNow) updater.CheckForUpdates();
+                return completed.Task;
+            });
+        }
+
         [Theory]
-        [InlineData(1, true)]
-        [InlineData(0, false)]
-        public void UpdaterInstallsNothingUnlessANewerVerifiedBuildIsOffered(int majorStep, bool zipFetched)
+        [InlineData(1, true, true)]
+        [InlineData(0, true, false)]
+        [InlineData(1, false, false)]
+        public void UpdaterInstallsNothingUnlessANewerVerifiedBuildIsOffered(int majorStep, bool hashed, bool zipFetched)
         {
             var current = new Version(Application.ProductVersion);
             var offered = new Version(current.Major + majorStep, current.Minor, current.Build, current.Revision);
             using (var server = new LoopbackServer())
+            using (new DialogDecliner(0))
             {
-                server.Files["/version.txt"] = Encoding.ASCII.GetBytes(offered + "|" + new string('0', 64));
+                server.Files["/version.txt"] = Encoding.ASCII.GetBytes(offered + (hashed ? "|" + new string('0', 64) : ""));
                 server.Files["/Binaries.zip"] = Encoding.ASCII.GetBytes("not the published build");
                 var updater = new AutoUpdater(server.Url, 3600);
                 bool began = false;
                 updater.BeginUpdate += (s, e) => began = true;
 
-                RunOnUiThread(() =>
-                {
-                    var completed = new TaskCompletionSource<bool>();
-                    updater.UpdateCheckCompleted += (s, e) => completed.TrySetResult(true);
-                    updater.CheckForUpdates();
-                    return completed.Task;
-                });
+                WaitForFirstCheck(updater, true);
 
                 Assert.False(began);
                 Assert.Equal(offered, updater.AvailableVersion);
                 Assert.Equal(zipFetched, server.Gets.Contains("/Binaries.zip"));
+            }
+        }
+
+        [Fact]
+        public void UpdaterAsksOnceWhileItsDialogIsOpen()
+        {
+            byte[] zip = Encoding.ASCII.GetBytes("an update");
+            string hash;
+            using (var sha256 = SHA256.Create())
+                hash = BitConverter.ToString(sha256.ComputeHash(zip)).Replace("-", "");
+            using (var server = new LoopbackServer())
+            using (var decliner = new DialogDecliner(4, () => server.Files.Remove("/version.txt")))
+            {
+                server.Files["/version.txt"] = Encoding.ASCII.GetBytes(new Version(Application.ProductVersion).Major + 1 + ".0|" + hash);
+                server.Files["/Binaries.zip"] = zip;
+                var updater = new AutoUpdater(server.Url, 1);
+
+                WaitForFirstCheck(updater, false);
+
+                Assert.Equal(1, decliner.MostOpen);
             }
         }
     }

@@ -37,14 +37,15 @@ namespace LanreTra
             EnsureBaseFolder();
             LastStatusCode = 0;
             LastError = "";
+            string json = JsonConvert.SerializeObject(payload);
             try
             {
                 string baseUrl = await ResolveServerBaseUrlAsync(serverHostOrUrl);
                 string url = baseUrl + "/api/RemoteSiteStatus";
-                string json = JsonConvert.SerializeObject(payload);
                 if (!await TrySendWithRetry(url, json, apiKey))
                 {
-                    EnqueueOffline(json);
+                    if (!IsRejectedPayload(LastStatusCode)) // a rejected payload is not queued
+                        EnqueueOffline(json);
                     return false;
                 }
                 await FlushOfflineQueue(url, apiKey);
@@ -53,6 +54,7 @@ namespace LanreTra
             catch (Exception ex)
             {
                 LastError = ex.Message;
+                EnqueueOffline(json); // server unreachable: queued for the next good send
                 return false;
             }
         }
@@ -142,6 +144,11 @@ namespace LanreTra
                             LastError = "Unauthorized - check API key";
                             return false; // Don't retry on 401
                         }
+                        if (IsRejectedPayload(LastStatusCode))
+                        {
+                            LastError = "Client error: " + response.StatusCode;
+                            return false; // Nor on another 4xx that refuses the payload
+                        }
                         if ((int)response.StatusCode >= 500)
                             LastError = "Server error: " + response.StatusCode;
                     }
@@ -154,6 +161,12 @@ namespace LanreTra
                 delayMs *= 2; // 1 s, 2 s, 4 s
             }
             return false;
+        }
+
+        // 4xx other than 401 (key), 408 (timeout) and 429 (rate limit)
+        private static bool IsRejectedPayload(int statusCode)
+        {
+            return statusCode >= 400 && statusCode < 500 && statusCode != 401 && statusCode != 408 && statusCode != 429;
         }
 
         // ------------------------------------------------------------------
@@ -200,7 +213,7 @@ namespace LanreTra
                 if (entries != null && entries.Count > 0 && entries[0].Payload != null)
                 {
                     DateTime cutoff = DateTime.UtcNow - QueueEntryMaxAge;
-                    entries.RemoveAll(e => { DateTime dt; return !DateTime.TryParse(e.Timestamp, out dt) || dt < cutoff; });
+                    entries.RemoveAll(e => { DateTime dt; return !DateTime.TryParse(e.Timestamp, null, System.Globalization.DateTimeStyles.RoundtripKind, out dt) || dt < cutoff; });
                     return entries;
                 }
 

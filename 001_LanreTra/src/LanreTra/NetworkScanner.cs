@@ -32,55 +32,61 @@ namespace LanreTra
 
                 tasks.Add(Task.Run(async () =>
                 {
-                    if (await PingAsync(ipToScan))
+                    try
                     {
-                        ListViewItem item = new ListViewItem(ipToScan.ToString());
-                        string hostname = string.Empty;
-                        string macAddressStr = string.Empty;
-                        string manufacturer = "-";
+                        if (await PingAsync(ipToScan))
+                        {
+                            ListViewItem item = new ListViewItem(ipToScan.ToString());
+                            string hostname = string.Empty;
+                            string macAddressStr = string.Empty;
+                            string manufacturer = "-";
 
-                        try
-                        {
-                            // Resolve hostname
-                            IPHostEntry hostEntry = Dns.GetHostEntry(ipToScan);
-                            hostname = hostEntry.HostName;
-                        }
-                        catch (Exception)
-                        {
-                            // Hostname could not be resolved
-                        }
-
-                        // MAC Address and Manufacturer lookup
-                        PhysicalAddress macAddress = GetMacAddress(ipToScan);
-                        if (macAddress != null)
-                        {
-                            macAddressStr = macAddress.ToString();
-                            MacAddressLookup lookup = new MacAddressLookup();
                             try
                             {
-                                manufacturer = await lookup.GetManufacturerAsync(macAddress.ToString());
+                                // Resolve hostname
+                                IPHostEntry hostEntry = Dns.GetHostEntry(ipToScan);
+                                hostname = hostEntry.HostName;
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                Console.WriteLine("Error: " + ex.Message);
+                                // Hostname could not be resolved
                             }
+
+                            // MAC Address and Manufacturer lookup
+                            PhysicalAddress macAddress = GetMacAddress(ipToScan);
+                            if (macAddress != null)
+                            {
+                                macAddressStr = macAddress.ToString();
+                                MacAddressLookup lookup = new MacAddressLookup();
+                                try
+                                {
+                                    manufacturer = await lookup.GetManufacturerAsync(macAddress.ToString());
+                                }
+                                catch (Exception ex)
+                                {
+                                    Console.WriteLine("Error: " + ex.Message);
+                                }
+                            }
+
+                            item.SubItems.Add(string.IsNullOrEmpty(hostname) ? " " : hostname);
+                            item.SubItems.Add(string.IsNullOrEmpty(macAddressStr) ? " " : macAddressStr);
+                            item.SubItems.Add(string.IsNullOrEmpty(manufacturer) ? " " : manufacturer);
+                            item.SubItems.Add("-");
+
+                            // Thread-safe UI update
+                            listView.Invoke(new Action(() =>
+                            {
+                                if (!ContainsIPAddress(listView, ipToScan))
+                                {
+                                    listView.Items.Add(item);
+                                }
+                            }));
                         }
-
-                        item.SubItems.Add(string.IsNullOrEmpty(hostname) ? " " : hostname);
-                        item.SubItems.Add(string.IsNullOrEmpty(macAddressStr) ? " " : macAddressStr);
-                        item.SubItems.Add(string.IsNullOrEmpty(manufacturer) ? " " : manufacturer);
-                        item.SubItems.Add("-");
-
-                        // Thread-safe UI update
-                        listView.Invoke(new Action(() =>
-                        {
-                            if (!ContainsIPAddress(listView, ipToScan))
-                            {
-                                listView.Items.Add(item);
-                            }
-                        }));
                     }
-                    semaphore.Release();
+                    finally
+                    {
+                        semaphore.Release();
+                    }
                 }));
 
                 currentIP = IncrementIPv4Address(currentIP);
@@ -134,9 +140,11 @@ namespace LanreTra
         {
             try
             {
-                Ping pingSender = new Ping();
-                PingReply reply = await pingSender.SendPingAsync(ipAddress, 1000);
-                return reply.Status == IPStatus.Success;
+                using (Ping pingSender = new Ping())
+                {
+                    PingReply reply = await pingSender.SendPingAsync(ipAddress, 1000);
+                    return reply.Status == IPStatus.Success;
+                }
             }
             catch (PingException)
             {

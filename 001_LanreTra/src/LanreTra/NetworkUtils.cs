@@ -36,7 +36,8 @@ namespace LanreTra
         {
             var mip = new List<MacIpPair>();
 
-            var pProcess = new Process
+            string cmdOutput;
+            using (var pProcess = new Process
             {
                 StartInfo =
                 {
@@ -46,9 +47,12 @@ namespace LanreTra
                     RedirectStandardOutput = true,
                     CreateNoWindow = true
                 }
-            };
-            pProcess.Start();
-            var cmdOutput = pProcess.StandardOutput.ReadToEnd();
+            })
+            {
+                pProcess.Start();
+                cmdOutput = pProcess.StandardOutput.ReadToEnd();
+                pProcess.WaitForExit();
+            }
             string pattern = @"(?<ip>([0-9]{1,3}\.?){4})\s*(?<mac>([a-f0-9]{2}-?){6})";
 
             foreach (Match m in Regex.Matches(cmdOutput, pattern, RegexOptions.IgnoreCase))
@@ -68,11 +72,13 @@ namespace LanreTra
             string processorId = string.Empty;
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT ProcessorId FROM Win32_Processor");
-                foreach (ManagementObject mo in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT ProcessorId FROM Win32_Processor"))
                 {
-                    processorId = mo["ProcessorId"].ToString();
-                    break;
+                    foreach (ManagementObject mo in searcher.Get())
+                    {
+                        processorId = mo["ProcessorId"].ToString();
+                        break;
+                    }
                 }
             }
             catch (Exception ex)
@@ -87,11 +93,13 @@ namespace LanreTra
             string serialNumber = string.Empty;
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_DiskDrive");
-                foreach (ManagementObject mo in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_DiskDrive"))
                 {
-                    serialNumber = mo["SerialNumber"].ToString().Trim();
-                    break;
+                    foreach (ManagementObject mo in searcher.Get())
+                    {
+                        serialNumber = mo["SerialNumber"].ToString().Trim();
+                        break;
+                    }
                 }
             }
             catch (Exception ex)
@@ -105,11 +113,13 @@ namespace LanreTra
             string macAddress = string.Empty;
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT MACAddress FROM Win32_NetworkAdapter WHERE NetConnectionStatus=2");
-                foreach (ManagementObject mo in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT MACAddress FROM Win32_NetworkAdapter WHERE NetConnectionStatus=2"))
                 {
-                    macAddress = mo["MACAddress"].ToString();
-                    break;
+                    foreach (ManagementObject mo in searcher.Get())
+                    {
+                        macAddress = mo["MACAddress"].ToString();
+                        break;
+                    }
                 }
             }
             catch (Exception ex)
@@ -124,13 +134,15 @@ namespace LanreTra
             string serialNumber = "N/A";
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BaseBoard");
-                foreach (ManagementObject mo in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BaseBoard"))
                 {
-                    if (mo["SerialNumber"] != null)
+                    foreach (ManagementObject mo in searcher.Get())
                     {
-                        serialNumber = mo["SerialNumber"].ToString();
-                        break;
+                        if (mo["SerialNumber"] != null)
+                        {
+                            serialNumber = mo["SerialNumber"].ToString();
+                            break;
+                        }
                     }
                 }
             }
@@ -175,16 +187,19 @@ namespace LanreTra
 
             try
             {
-                Process pProcess = new Process();
-                pProcess.StartInfo.FileName = "arp";
-                pProcess.StartInfo.Arguments = "-a " + parsedIp;
-                pProcess.StartInfo.UseShellExecute = false;
-                pProcess.StartInfo.CreateNoWindow = true;
-                pProcess.StartInfo.RedirectStandardOutput = true;
-                pProcess.Start();
+                string result;
+                using (Process pProcess = new Process())
+                {
+                    pProcess.StartInfo.FileName = "arp";
+                    pProcess.StartInfo.Arguments = "-a " + parsedIp;
+                    pProcess.StartInfo.UseShellExecute = false;
+                    pProcess.StartInfo.CreateNoWindow = true;
+                    pProcess.StartInfo.RedirectStandardOutput = true;
+                    pProcess.Start();
 
-                string result = pProcess.StandardOutput.ReadToEnd();
-                pProcess.WaitForExit();
+                    result = pProcess.StandardOutput.ReadToEnd();
+                    pProcess.WaitForExit();
+                }
 
                 string pattern = @"(?<ip>([0-9]{1,3}\.?){4})\s*(?<mac>([a-f0-9]{2}-?){6})";
                 Match match = Regex.Match(result, pattern, RegexOptions.IgnoreCase);

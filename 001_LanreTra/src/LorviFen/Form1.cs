@@ -77,7 +77,7 @@ namespace LorviFen
                 {
                     string versionString = webClient.DownloadString(UpdateUrl + "/version.txt").Trim();
 
-                    // Version.txt may contain "version|hash" - handle backward compatibility
+                    // Version.txt holds "version|hash"; an update without a hash is not installed
                     string expectedVersionStr;
                     string expectedHash = null;
                     if (versionString.Contains("|"))
@@ -100,19 +100,20 @@ namespace LorviFen
                     AvailableVersion = newVersion;
                     if (newVersion > currentVersion)
                     {
+                        if (string.IsNullOrEmpty(expectedHash))
+                        {
+                            throw new InvalidOperationException("Update has no hash to verify.");
+                        }
                         string zipUrl = UpdateUrl + "/Binaries.zip";
-                        string zipPath = Path.GetTempFileName() + ".zip";
+                        string zipPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".zip");
                         webClient.DownloadFile(zipUrl, zipPath);
 
-                        // Verify SHA256 hash if available
-                        if (!string.IsNullOrEmpty(expectedHash))
+                        // Verify SHA256 hash
+                        string actualHash = ComputeFileHash(zipPath);
+                        if (!actualHash.Equals(expectedHash, StringComparison.OrdinalIgnoreCase))
                         {
-                            string actualHash = ComputeFileHash(zipPath);
-                            if (!actualHash.Equals(expectedHash, StringComparison.OrdinalIgnoreCase))
-                            {
-                                System.IO.File.Delete(zipPath);
-                                throw new InvalidOperationException("Update file hash verification failed. Download may be corrupted or tampered.");
-                            }
+                            System.IO.File.Delete(zipPath);
+                            throw new InvalidOperationException("Update file hash verification failed. Download may be corrupted or tampered.");
                         }
 
                         e.Result = new UpdateResult
@@ -131,7 +132,7 @@ namespace LorviFen
             }
             catch (InvalidOperationException)
             {
-                // Hash verification failed - the update will not be applied
+                // Hash missing or verification failed - the update will not be applied
             }
         }
 
@@ -159,13 +160,16 @@ namespace LorviFen
                 AvailableVersion = newVersion;
                 UpdateCheckCompleted?.Invoke(this, EventArgs.Empty);
 
-                // Show confirmation dialog
+                // Show confirmation dialog; no further check runs while it is open
+                _updateTimer.Stop();
                 using (var confirmationForm = new UpdateConfirmationForm(currentVersion, newVersion))
                 {
                     confirmationForm.ShowDialog();
+                    _updateTimer.Start();
 
                     if (!confirmationForm.IsUpdateAccepted)
                     {
+                        File.Delete(zipPath);
                         return; // Exit if the update was declined
                     }
                 }
@@ -185,7 +189,7 @@ namespace LorviFen
                     writer.WriteLine("@echo off");
                     writer.WriteLine("taskkill /F /IM LorviFen.exe");
                     writer.WriteLine("timeout /t 3 /nobreak > nul");
-                    writer.WriteLine("xcopy \"" + tempFolder + "\\*\" \"" + Path.GetDirectoryName(Application.ExecutablePath) + "\" /y /i");
+                    writer.WriteLine("xcopy \"" + tempFolder + "\\*\" \"" + Path.GetDirectoryName(Application.ExecutablePath) + "\" /e /y /i");
                     writer.WriteLine("timeout /t 3 /nobreak > nul");
                     writer.WriteLine("\"" + Application.ExecutablePath + "\"");
                     writer.WriteLine("rd /s /q \"" + tempFolder + "\"");

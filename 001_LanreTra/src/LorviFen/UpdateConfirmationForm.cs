@@ -22,6 +22,7 @@ namespace LorviFen
             _timer.Interval = 1000; // 1 second
             _timer.Tick += Timer_Tick;
             _timer.Start();
+            FormClosed += (s, e) => _timer.Stop(); // Accept, Decline or close box ends the countdown
 
             // Initialize UI Components
             _messageLabel = new Label()
