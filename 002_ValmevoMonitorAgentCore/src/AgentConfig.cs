@@ -120,9 +120,11 @@ namespace Valmevo.MonitorAgent.Core
 
                 return config;
             }
-            catch
+            catch (Exception ex)
             {
-                return new AgentConfig();
+                // A config that can't be read is not replaced by the defaults, which a later save
+                // would write over the stored settings and devices
+                throw new InvalidDataException($"Cannot load {filePath}: {ex.Message}", ex);
             }
         }
 

@@ -50,17 +50,18 @@ namespace Valmevo.MonitorAgent.Core
             Constants.EnsureDirectories();
             LastStatusCode = 0;
             LastError = "";
+            var json = JsonConvert.SerializeObject(payload);
             try
             {
                 var baseUrl = await ResolveServerBaseUrlAsync(serverHostOrUrl);
                 var url = $"{baseUrl}/api/RemoteSiteStatus";
-                var json = JsonConvert.SerializeObject(payload);
 
                 // Send current payload with retry
                 var success = await TrySendWithRetry(url, json, apiKey);
                 if (!success)
                 {
-                    EnqueueOffline(json);
+                    // A payload the server rejected would be rejected again, so it is not queued
+                    if (!IsRejectedPayload(LastStatusCode)) EnqueueOffline(json);
                     return false;
                 }
 
@@ -70,7 +71,9 @@ namespace Valmevo.MonitorAgent.Core
             }
             catch (Exception ex)
             {
+                // The server could not be reached: keep the payload for the next good send
                 LastError = ex.Message;
+                EnqueueOffline(json);
                 return false;
             }
         }
@@ -184,6 +187,13 @@ namespace Valmevo.MonitorAgent.Core
                             return false;
                         }
 
+                        // Nor a client error that rejects the payload itself
+                        if (IsRejectedPayload(LastStatusCode))
+                        {
+                            LastError = $"Client error: {response.StatusCode}";
+                            return false;
+                        }
+
                         // Retry server errors (5xx)
                         if ((int)response.StatusCode >= 500)
                         {
@@ -211,6 +221,12 @@ namespace Valmevo.MonitorAgent.Core
             }
 
             return false;
+        }
+
+        // A 4xx other than 401 (key), 408 (timeout) and 429 (rate limit): the payload itself is refused
+        private static bool IsRejectedPayload(int statusCode)
+        {
+            return statusCode >= 400 && statusCode < 500 && statusCode != 401 && statusCode != 408 && statusCode != 429;
         }
 
         private static void EnqueueOffline(string json)
@@ -263,7 +279,7 @@ namespace Valmevo.MonitorAgent.Core
                 {
                     // Purge stale entries older than the max age
                     var cutoff = DateTime.UtcNow - QueueEntryMaxAge;
-                    entries.RemoveAll(e => !DateTime.TryParse(e.Timestamp, out var ts) || ts < cutoff);
+                    entries.RemoveAll(e => !DateTime.TryParse(e.Timestamp, null, System.Globalization.DateTimeStyles.RoundtripKind, out var ts) || ts < cutoff);
                     return entries;
                 }
 

@@ -43,17 +43,21 @@ namespace Valmevo.MonitorAgent.Core
         public static List<MacIpPair> GetAllMacAddressesAndIppairs()
         {
             List<MacIpPair> mip = new List<MacIpPair>();
-            Process pProcess = new Process();
-            pProcess.StartInfo.FileName = "arp";
-            pProcess.StartInfo.Arguments = "-a ";
-            pProcess.StartInfo.UseShellExecute = false;
-            pProcess.StartInfo.RedirectStandardOutput = true;
-            pProcess.StartInfo.CreateNoWindow = true;
-            pProcess.Start();
+            string cmdOutput;
+            using (Process pProcess = new Process())
+            {
+                pProcess.StartInfo.FileName = "arp";
+                pProcess.StartInfo.Arguments = "-a ";
+                pProcess.StartInfo.UseShellExecute = false;
+                pProcess.StartInfo.RedirectStandardOutput = true;
+                pProcess.StartInfo.CreateNoWindow = true;
+                pProcess.Start();
 
-            // The output is read before the process ends so a full redirected pipe cannot block
-            // it.
-            string cmdOutput = pProcess.StandardOutput.ReadToEnd();
+                // The output is read before the process ends so a full redirected pipe cannot block
+                // it.
+                cmdOutput = pProcess.StandardOutput.ReadToEnd();
+                pProcess.WaitForExit();
+            }
             // Matches an IPv4-like run followed by six hex pairs with optional dashes, the form
             // Windows arp prints. Colon-separated MACs would not match.
             string pattern = @"(?<ip>([0-9]{1,3}\.?){4})\s*(?<mac>([a-f0-9]{2}-?){6})";
@@ -74,10 +78,10 @@ namespace Valmevo.MonitorAgent.Core
         /// Each of these hardware getters returns the first WMI row only. Any failure becomes "" or
         /// "N/A" instead of an exception.
         /// </summary>
-        public static string GetProcessorId() { try { var s = new ManagementObjectSearcher("SELECT ProcessorId FROM Win32_Processor"); foreach (ManagementObject o in s.Get()) { return o["ProcessorId"]?.ToString() ?? ""; } } catch { } return ""; }
-        public static string GetHardDriveSerialNumber() { try { var s = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_DiskDrive"); foreach (ManagementObject o in s.Get()) { return o["SerialNumber"]?.ToString()?.Trim() ?? ""; } } catch { } return ""; }
-        public static string GetMACAddress() { try { var s = new ManagementObjectSearcher("SELECT MACAddress FROM Win32_NetworkAdapter WHERE NetConnectionStatus=2"); foreach (ManagementObject o in s.Get()) { return o["MACAddress"]?.ToString() ?? ""; } } catch { } return ""; }
-        public static string GetMotherboardSerialNumber() { try { var s = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BaseBoard"); foreach (ManagementObject o in s.Get()) { return o["SerialNumber"]?.ToString() ?? "N/A"; } } catch { } return "N/A"; }
+        public static string GetProcessorId() { try { using (var s = new ManagementObjectSearcher("SELECT ProcessorId FROM Win32_Processor")) foreach (ManagementObject o in s.Get()) { return o["ProcessorId"]?.ToString() ?? ""; } } catch { } return ""; }
+        public static string GetHardDriveSerialNumber() { try { using (var s = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_DiskDrive")) foreach (ManagementObject o in s.Get()) { return o["SerialNumber"]?.ToString()?.Trim() ?? ""; } } catch { } return ""; }
+        public static string GetMACAddress() { try { using (var s = new ManagementObjectSearcher("SELECT MACAddress FROM Win32_NetworkAdapter WHERE NetConnectionStatus=2")) foreach (ManagementObject o in s.Get()) { return o["MACAddress"]?.ToString() ?? ""; } } catch { } return ""; }
+        public static string GetMotherboardSerialNumber() { try { using (var s = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BaseBoard")) foreach (ManagementObject o in s.Get()) { return o["SerialNumber"]?.ToString() ?? "N/A"; } } catch { } return "N/A"; }
 
         public static string GetHostname(string ipAddress)
         {
@@ -91,9 +95,12 @@ namespace Valmevo.MonitorAgent.Core
                 if (!IPAddress.TryParse(ipAddress, out IPAddress parsedIp)) return null;
                 // Passes the parsed address rather than the raw string, so only a valid IP reaches
                 // the command line.
-                var process = Process.Start(new ProcessStartInfo("arp", $"-a {parsedIp}") { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true });
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
+                string output;
+                using (var process = Process.Start(new ProcessStartInfo("arp", $"-a {parsedIp}") { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true }))
+                {
+                    output = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                }
                 string pattern = @"(?<ip>([0-9]{1,3}\.?){4})\s*(?<mac>([a-f0-9]{2}-?){6})";
                 var match = Regex.Match(output, pattern, RegexOptions.IgnoreCase);
                 if (match.Success) return match.Groups["mac"].Value.ToUpper();
@@ -192,18 +199,20 @@ namespace Valmevo.MonitorAgent.Core
             lock (_lock) { if (_cache == null) _cache = LoadCache(); if (_cache.TryGetValue(prefix, out string res)) return res; }
 
             string manufacturer = string.Empty;
+            bool answered = false;
             try {
                 using (HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) }) {
                     // The lock is released during the HTTP call, so two callers can look up the
                     // same prefix at once. The last one to finish wins.
                     var res = await client.GetAsync(ApiUrl + macAddress);
                     if (res.IsSuccessStatusCode) manufacturer = await res.Content.ReadAsStringAsync();
+                    answered = res.IsSuccessStatusCode || res.StatusCode == HttpStatusCode.NotFound;
                 }
             } catch { }
 
-            // An empty result is cached too, so a failed or unknown lookup is not retried until
-            // the cache file is removed.
-            lock (_lock) { _cache[prefix] = manufacturer; SaveCache(); }
+            // An unknown vendor (404) is cached as empty and not looked up again until the cache
+            // file is removed. A failed lookup (timeout, rate limit, no network) is not cached.
+            if (answered) lock (_lock) { _cache[prefix] = manufacturer; SaveCache(); }
             return manufacturer;
         }
 

@@ -45,19 +45,18 @@ namespace Valmevo.MonitorAgent.Tests
         }
 
         [Fact]
-        public void MissingOrUnreadableConfigGivesTheDefaults()
+        public void MissingConfigGivesTheDefaultsAndAnUnreadableOneIsAnError()
         {
             string path = Path.Combine(Constants.ConfigDirectory, "broken.xml");
             Directory.CreateDirectory(Constants.ConfigDirectory);
             File.WriteAllText(path, "<AgentData><Settings>");
 
-            foreach (var loaded in new[] { ConfigSerializer.Load(path + ".missing"), ConfigSerializer.Load(path) })
-            {
-                Assert.True(loaded.MonitoringEnabled);
-                Assert.Equal(60, loaded.TimeIntervalSeconds);
-                Assert.Empty(loaded.Devices);
-                Assert.Equal("", loaded.ServerUrl);
-            }
+            var loaded = ConfigSerializer.Load(path + ".missing");
+            Assert.True(loaded.MonitoringEnabled);
+            Assert.Equal(60, loaded.TimeIntervalSeconds);
+            Assert.Empty(loaded.Devices);
+            Assert.Equal("", loaded.ServerUrl);
+            Assert.Throws<InvalidDataException>(() => ConfigSerializer.Load(path));
         }
 
         [Fact]
