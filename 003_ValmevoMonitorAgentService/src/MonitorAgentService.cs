@@ -58,6 +58,9 @@ namespace Valmevo.MonitorAgent.Service
             catch (Exception ex)
             {
                 EventLog.WriteEntry($"Failed to start: {ex.Message}", System.Diagnostics.EventLogEntryType.Error);
+                // OnStop won't run after a failed start, so what was created is released here
+                _watcher?.Dispose();
+                _engine?.Dispose();
                 // Rethrowing makes the service controller report the start as failed instead of
                 // leaving a running service with no engine.
                 throw;
