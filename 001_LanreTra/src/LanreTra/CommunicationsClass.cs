@@ -110,8 +110,8 @@ namespace LanreTra
             {
                 using (HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) })
                 {
-                    HttpResponseMessage res = await client.GetAsync(baseUrl + "/api/sites");
-                    return res.IsSuccessStatusCode;
+                    HttpResponseMessage response = await client.GetAsync(baseUrl + "/api/sites");
+                    return response.IsSuccessStatusCode;
                 }
             }
             catch { return false; }
@@ -154,7 +154,7 @@ namespace LanreTra
                     }
                 }
                 catch (TaskCanceledException) { LastError = "Request timeout"; }
-                catch (HttpRequestException net) { LastError = "Network error: " + net.Message; }
+                catch (HttpRequestException ex) { LastError = "Network error: " + ex.Message; }
                 catch (Exception ex) { LastError = ex.Message; }
 
                 await Task.Delay(delayMs);

@@ -34,7 +34,7 @@ namespace LanreTra
 
         public static List<MacIpPair> GetAllMacAddressesAndIppairs()
         {
-            var mip = new List<MacIpPair>();
+            var macIpPairs = new List<MacIpPair>();
 
             string cmdOutput;
             using (var pProcess = new Process
@@ -58,14 +58,14 @@ namespace LanreTra
             foreach (Match m in Regex.Matches(cmdOutput, pattern, RegexOptions.IgnoreCase))
             {
 
-                mip.Add(new MacIpPair()
+                macIpPairs.Add(new MacIpPair()
                 {
                     MacAddress =  m.Groups["mac"].Value,
                     IpAddress = m.Groups["ip"].Value
                 });
             }
 
-            return mip;
+            return macIpPairs;
         }
         public static string GetProcessorId()
         {

@@ -33,17 +33,17 @@ public class IniFile
 
   public string IniReadValue(string Section, string Key, string DefaultValue)
 {
-    string startingtime = "";
+    string value = "";
     var returnValue = new System.Text.StringBuilder(1024);
     GetPrivateProfileString(Section, Key, "", returnValue, 1024, Path);
-    startingtime = returnValue.ToString();
+    value = returnValue.ToString();
 
-    if (startingtime == "")
+    if (value == "")
     {
-        startingtime = DefaultValue;
+        value = DefaultValue;
     }
 
-    return startingtime;
+    return value;
 }
 
 }
