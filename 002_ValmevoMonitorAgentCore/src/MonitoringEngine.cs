@@ -186,20 +186,19 @@ namespace Valmevo.MonitorAgent.Core
             var tasks = new List<Task>();
             foreach (var device in devices)
             {
-                var d = device;
                 tasks.Add(Task.Run(async () =>
                 {
                     try
                     {
                         using (var ping = new System.Net.NetworkInformation.Ping())
                         {
-                            var reply = await ping.SendPingAsync(d.IpAddress, 10000);
-                            d.Status = reply.Status == IPStatus.Success ? "up" : "down";
+                            var reply = await ping.SendPingAsync(device.IpAddress, 10000);
+                            device.Status = reply.Status == IPStatus.Success ? "up" : "down";
                         }
                     }
                     catch
                     {
-                        d.Status = "down";
+                        device.Status = "down";
                     }
                 }));
             }

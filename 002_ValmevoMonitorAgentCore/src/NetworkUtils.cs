@@ -42,7 +42,7 @@ namespace Valmevo.MonitorAgent.Core
 
         public static List<MacIpPair> GetAllMacAddressesAndIppairs()
         {
-            List<MacIpPair> mip = new List<MacIpPair>();
+            List<MacIpPair> macIpPairs = new List<MacIpPair>();
             string cmdOutput;
             using (Process pProcess = new Process())
             {
@@ -64,14 +64,14 @@ namespace Valmevo.MonitorAgent.Core
 
             foreach (Match m in Regex.Matches(cmdOutput, pattern, RegexOptions.IgnoreCase))
             {
-                mip.Add(new MacIpPair()
+                macIpPairs.Add(new MacIpPair()
                 {
                     MacAddress = m.Groups["mac"].Value,
                     IpAddress = m.Groups["ip"].Value
                 });
             }
 
-            return mip;
+            return macIpPairs;
         }
 
         /// <summary>
@@ -160,8 +160,8 @@ namespace Valmevo.MonitorAgent.Core
         public LocalNetwork()
         {
             try {
-                var res = NetworkUtils.GetFirstAndLastIP();
-                FirstUsableIp = res.Item1; LastUsableIp = res.Item2;
+                var ipRange = NetworkUtils.GetFirstAndLastIP();
+                FirstUsableIp = ipRange.firstUsableIp; LastUsableIp = ipRange.lastUsableIp;
             } catch {
                 // The fallback assumes a /24 around the first IPv4 address of the host name. The
                 // range is .1 to .254 whatever the real mask is. If no IPv4 address exists, both
@@ -196,7 +196,7 @@ namespace Valmevo.MonitorAgent.Core
             string prefix = macAddress.Replace(":", "-").Substring(0, 8).ToUpperInvariant();
 
             // The cache is loaded on first use, inside the lock so only one load runs.
-            lock (_lock) { if (_cache == null) _cache = LoadCache(); if (_cache.TryGetValue(prefix, out string res)) return res; }
+            lock (_lock) { if (_cache == null) _cache = LoadCache(); if (_cache.TryGetValue(prefix, out string cached)) return cached; }
 
             string manufacturer = string.Empty;
             bool answered = false;
@@ -204,9 +204,9 @@ namespace Valmevo.MonitorAgent.Core
                 using (HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) }) {
                     // The lock is released during the HTTP call, so two callers can look up the
                     // same prefix at once. The last one to finish wins.
-                    var res = await client.GetAsync(ApiUrl + macAddress);
-                    if (res.IsSuccessStatusCode) manufacturer = await res.Content.ReadAsStringAsync();
-                    answered = res.IsSuccessStatusCode || res.StatusCode == HttpStatusCode.NotFound;
+                    var response = await client.GetAsync(ApiUrl + macAddress);
+                    if (response.IsSuccessStatusCode) manufacturer = await response.Content.ReadAsStringAsync();
+                    answered = response.IsSuccessStatusCode || response.StatusCode == HttpStatusCode.NotFound;
                 }
             } catch { }
 
